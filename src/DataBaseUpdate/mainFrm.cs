@@ -160,7 +160,10 @@ namespace DataBaseUpdate
         private void mainFrm_FormClosing(object sender, FormClosingEventArgs e)
         {
             //执行程序退出，清理临时表
-            common.exitProgram();
+            if (common.exitProgram() == 1)
+            {
+                e.Cancel = true;
+            }
         }
 
         private void label3_Click(object sender, EventArgs e)

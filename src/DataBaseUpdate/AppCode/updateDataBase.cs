@@ -790,8 +790,7 @@ namespace DataBaseUpdate.AppCode
             }
         }
         /// <summary>
-        /// Kills every server process whose database name matches dbName. The name is upper-cased
-        /// before comparing, so callers must pass dbName in upper case.
+        /// Kills every server process whose database name matches dbName, without regard to case.
         /// </summary>
         public static void killConnection(string dbName)
         {
@@ -828,7 +827,7 @@ namespace DataBaseUpdate.AppCode
                 {
                     int process = qr.GetColumnLong(i, spidIndex); //进程号
                     string colName = qr.GetColumnString(i, dbIndex);
-                    if (colName.ToUpper() == dbName)
+                    if (string.Equals(colName, dbName, StringComparison.OrdinalIgnoreCase))
                     {
                         // One failed kill is logged and the loop goes on with the remaining
                         // processes.
