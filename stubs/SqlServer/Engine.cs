@@ -307,10 +307,16 @@ namespace SqlServerStandIn
             return number ? "((" + Text(e) + "))" : "(" + Text(e) + ")";
         }
 
+        /// <summary>The default constraint bound to a column, or null.</summary>
+        private static DataRow DefaultOf(DataSet ds, int table, string col)
+        {
+            return Find(ds, "objects", "owner = " + table + " and type = 'D' and col = " + Q(col));
+        }
+
         private static void AddDefault(DataSet ds, int table, string tableName, string col, DefaultConstraintDefinition d)
         {
             if (Column(ds, table, col) == null) throw new SqlError(1752, "Column '" + col + "' in table '" + tableName + "' is invalid for creating a default constraint.");
-            if (Find(ds, "objects", "owner = " + table + " and type = 'D' and col = " + Q(col)) != null)
+            if (DefaultOf(ds, table, col) != null)
                 throw new SqlError(1781, "Column already has a DEFAULT bound to it.");
             string name = d.ConstraintIdentifier != null ? NewName(ds, d.ConstraintIdentifier.Value)
                 : "DF__" + tableName + "__" + col + "__" + NextId(ds).ToString("X8");
@@ -482,7 +488,7 @@ namespace SqlServerStandIn
                     t = Table(view, "id:int name colid:int cdefault:int");
                     foreach (DataRow c in columns.Rows)
                     {
-                        DataRow d = Find(ds, "objects", "owner = " + c["table"] + " and type = 'D' and col = " + Q((string)c["name"]));
+                        DataRow d = DefaultOf(ds, (int)c["table"], (string)c["name"]);
                         t.Rows.Add(c["table"], c["name"], c["colid"], d == null ? 0 : d["id"]);
                     }
                     return t;
@@ -498,7 +504,7 @@ namespace SqlServerStandIn
                     foreach (DataRow c in columns.Rows)
                     {
                         DataRow table = Find(ds, "objects", "id = " + c["table"]);
-                        DataRow d = Find(ds, "objects", "owner = " + c["table"] + " and type = 'D' and col = " + Q((string)c["name"]));
+                        DataRow d = DefaultOf(ds, (int)c["table"], (string)c["name"]);
                         string type = (string)c["type"];
                         int length = (int)c["length"];
                         object chars = CharTypes.Contains(type) ? length : type == "text" || type == "image" ? int.MaxValue : type == "ntext" ? 1073741823 : (object)DBNull.Value;
