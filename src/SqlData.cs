@@ -25,7 +25,7 @@ public class SqlData
         try
         {
             // On success the connection is left open until Close or Dispose is called.
-            conn.Open();
+            if (conn.State != ConnectionState.Open) conn.Open();
             return 1;        
         }
         catch (Exception  e)

@@ -44,9 +44,6 @@ namespace DataBaseUpdate
             // or any query error gives 0, which leads to the exit branch.
             if (checkRalnotix()==1)
             {
-                // This lets the two worker threads below set control properties directly instead
-                // of going through Invoke.
-                Control.CheckForIllegalCrossThreadCalls = false;
                 Thread tempThread = new Thread(new ThreadStart(createTempDBRun));
                 tempThread.Start();
                 toolStripProgressBar1.Maximum = 100;
@@ -80,28 +77,40 @@ namespace DataBaseUpdate
             {
                 if (toolStripProgressBar1.Value >= toolStripProgressBar1.Maximum)
                 {
-                    toolStripProgressBar1.Value = 1;
+                    this.Invoke((MethodInvoker)delegate { toolStripProgressBar1.Value = 1; });
                 }
                 ShowProgressDelegate showProcessDele = new ShowProgressDelegate(ShowProgress);
                 this.Invoke(showProcessDele, 400, toolStripProgressBar1.Value + 1);
                 Thread.Sleep(2);
             }
-            toolStripProgressBar1.Value = 100;
+            this.Invoke((MethodInvoker)delegate { toolStripProgressBar1.Value = 100; });
         }
 
         #region 创建临时数据库
         private void createTempDBRun()
         {
-            toolStripStatusLabel1.Text = "备份原来的数据库";
-            // The backup comes first, before anything touches the live database.
-            updateDataBase.DbBackup(AppConfig.ConfigGetValue("dbname"));
-            toolStripStatusLabel1.Text = "数据库已经备份到服务器的C盘" + AppConfig.ConfigGetValue("dbname") + ".bak";
+            this.Invoke((MethodInvoker)delegate { toolStripStatusLabel1.Text = "备份原来的数据库"; });
+            // The backup comes first, before anything touches the live database; without it
+            // nothing is changed.
+            if (updateDataBase.DbBackup(AppConfig.ConfigGetValue("dbname")) == false)
+            {
+                MessageBox.Show("备份数据库失败！");
+                this.threadFlag = false;
+                return;
+            }
+            this.Invoke((MethodInvoker)delegate { toolStripStatusLabel1.Text = "数据库已经备份到服务器的C盘" + AppConfig.ConfigGetValue("dbname") + ".bak"; });
             // Drops open connections to temptrue so the reference database can be created again.
             updateDataBase.killConnection("temptrue");
             createTmpDB createTmpDb = new createTmpDB(this);
             createTmpDb.SourceConnection = sourceConnection;
             createTmpDb.TargetConnection = targetConnection;
             createTmpDb.createTempDB();
+            // createTempDB has shown its failure already.
+            if (createTmpDb.status == false)
+            {
+                this.threadFlag = false;
+                return;
+            }
 
             SqlDB db = new SqlDB(this);
             // The table list comes from the temporary copy, so only tables present there are
@@ -112,13 +121,16 @@ namespace DataBaseUpdate
             updateDb.TargetConnection = targetConnection;
             updateDb.MTb = getTbList(dt);
             updateDb.updateDatabase();
-            toolStripStatusLabel1.Text = "清理临时数据";
+            this.Invoke((MethodInvoker)delegate { toolStripStatusLabel1.Text = "清理临时数据"; });
             // Connections are dropped again so that dropTmpDb is not blocked by them.
             updateDataBase.killConnection("temptrue");
             createTmpDb.dropTmpDb();
-            toolStripProgressBar1.Value = 100;
-            this.label1.Text = "更新完成，请退出";
-            toolStripStatusLabel1.Text = "更新已经完成，请退出";
+            this.Invoke((MethodInvoker)delegate
+            {
+                toolStripProgressBar1.Value = 100;
+                this.label1.Text = "更新完成，请退出";
+                toolStripStatusLabel1.Text = "更新已经完成，请退出";
+            });
             // Cleared before the message box, so the progress loop stops while the box is still
             // open.
             this.threadFlag = false;

@@ -25,6 +25,8 @@ namespace SqlServerStandIn
         public readonly Dictionary<string, DataSet> Databases = new Dictionary<string, DataSet>(StringComparer.OrdinalIgnoreCase);
         private Session session;
         private Dictionary<string, object> parameters;
+        /// <summary>What sp_configure set: [0] the configured value, [1] the value in use since RECONFIGURE.</summary>
+        private readonly Dictionary<string, int[]> configurations = new Dictionary<string, int[]>(StringComparer.OrdinalIgnoreCase);
 
         public Engine(Server server, string disk)
         {
@@ -119,6 +121,8 @@ namespace SqlServerStandIn
                 AddObject(ds, NewName(ds, ((CreateViewStatement)st).SchemaObjectName.BaseIdentifier.Value), "V", 0, Text(st), null);
             else if (st is CreateProcedureStatement)
                 AddObject(ds, NewName(ds, ((CreateProcedureStatement)st).ProcedureReference.Name.BaseIdentifier.Value), "P", 0, Text(st), null);
+            else if (st is CreateFunctionStatement)
+                AddObject(ds, NewName(ds, ((CreateFunctionStatement)st).Name.BaseIdentifier.Value), "FN", 0, Text(st), null);
             else if (st is DropViewStatement || st is DropProcedureStatement || st is DropTableStatement)
             {
                 string type = st is DropViewStatement ? "V" : st is DropTableStatement ? "U" : "P";
@@ -164,10 +168,15 @@ namespace SqlServerStandIn
                 if (!File.Exists(file)) throw new SqlError(3201, "Cannot open backup device '" + file + "'. Operating system error 2(The system cannot find the file specified.).");
                 DataSet restored = new DataSet();
                 restored.ReadXml(file, XmlReadMode.ReadSchema);
+                restored.AcceptChanges();
                 restored.DataSetName = name;
                 Databases[name] = restored;
             }
-            else if (!(st is AlterDatabaseSetStatement || st is ReconfigureStatement))
+            else if (st is ReconfigureStatement)
+            {
+                foreach (int[] value in configurations.Values) value[1] = value[0];
+            }
+            else if (!(st is AlterDatabaseSetStatement))
             {
                 throw new SqlError(40000, "The SQL Server stand-in does not serve " + st.GetType().Name + ".");
             }
@@ -346,6 +355,9 @@ namespace SqlServerStandIn
             {
                 DataRow c = Column(ds, table, cols[i].Key);
                 if (c == null) throw new SqlError(1911, "Column name '" + cols[i].Key + "' does not exist in the target table or view.");
+                // Only a column made in this same statement becomes NOT NULL for its key.
+                if (pk && (int)c["nullable"] == 1 && c.RowState != DataRowState.Added)
+                    throw new SqlError(8111, "Cannot define PRIMARY KEY constraint on nullable column in table '" + tableName + "'.");
                 if (pk) c["nullable"] = 0;
                 ds.Tables["index_columns"].Rows.Add(table, id, c["name"], i + 1, cols[i].Value ? 1 : 0);
             }
@@ -438,6 +450,9 @@ namespace SqlServerStandIn
             switch (proc)
             {
                 case "sp_configure":
+                    if (!configurations.ContainsKey((string)args[0])) configurations[(string)args[0]] = new int[2];
+                    configurations[(string)args[0]][0] = Convert.ToInt32(args[1]);
+                    return null;
                 case "xp_cmdshell":
                     return null;
                 case "sp_who":
@@ -519,9 +534,16 @@ namespace SqlServerStandIn
                     return t;
                 case "information_schema.routines":
                     t = Table(view, "SPECIFIC_CATALOG SPECIFIC_SCHEMA SPECIFIC_NAME ROUTINE_CATALOG ROUTINE_SCHEMA ROUTINE_NAME ROUTINE_TYPE CREATED LAST_ALTERED");
-                    foreach (DataRow o in objects.Select("type = 'P'"))
+                    foreach (DataRow o in objects.Select("type = 'P' or type = 'FN'"))
                     {
-                        t.Rows.Add(ds.DataSetName, "dbo", o["name"], ds.DataSetName, "dbo", o["name"], "PROCEDURE");
+                        t.Rows.Add(ds.DataSetName, "dbo", o["name"], ds.DataSetName, "dbo", o["name"], (string)o["type"] == "P" ? "PROCEDURE" : "FUNCTION");
+                    }
+                    return t;
+                case "sys.configurations":
+                    t = Table(view, "name value:int value_in_use:int");
+                    foreach (KeyValuePair<string, int[]> c in configurations)
+                    {
+                        t.Rows.Add(c.Key, c.Value[0], c.Value[1]);
                     }
                     return t;
                 case "sys.identity_columns":

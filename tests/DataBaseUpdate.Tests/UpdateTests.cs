@@ -77,6 +77,8 @@ public class UpdateTests : IDisposable
     private createTmpDB CreateTempTrue(string script)
     {
         File.WriteAllText(scriptPath, script);
+        // The program's form is shown, so its handle exists for the status updates.
+        IntPtr handle = frm.Handle;
         updateDataBase.killConnection("temptrue");
         // The sessions that killConnection ended stay in the client's pool.
         SqlConnection.ClearAllPools();
@@ -142,10 +144,12 @@ public class UpdateTests : IDisposable
     public void BackupIsWrittenAndRestoreBringsADroppedTableBack()
     {
         Exec(target, "CREATE TABLE Kept (id int)");
-        updateDataBase.DbBackup(live);
+        Assert.True(updateDataBase.DbBackup(live));
         Exec(target, "DROP TABLE Kept");
 
-        updateDataBase.DbRestore(live);
+        Assert.True(updateDataBase.DbRestore(live));
+        Assert.False(updateDataBase.DbBackup("missing"));
+        Assert.False(updateDataBase.DbRestore("missing"));
 
         Assert.True(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "disk", "c", live + ".bak")));
         Assert.Equal(1, new SqlDB().getDBTableList(target, "Kept"));
@@ -156,9 +160,31 @@ public class UpdateTests : IDisposable
     {
         CreateTempTrue("CREATE TABLE A (id int)\r\nGO\r\nCREATE TABLE B (id int)\r\nGO\r\n");
         Assert.Equal(new[] { "A", "B" }, new SqlDB().getDBTableList(source).Rows.Cast<DataRow>().Select(r => (string)r[0]).OrderBy(n => n));
+        Assert.Equal(0, XpCmdShellInUse());
 
-        CreateTempTrue("CREATE TABLE A (id int)\r\nGO\r\nCREATE TABLE A (id int)\r\nGO\r\n");
+        bool shown = false;
+        createTmpDB failed;
+        using (Timer closer = new Timer { Interval = 200, Enabled = true })
+        {
+            // Closes the failure message as a user would.
+            closer.Tick += (s, e) =>
+            {
+                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f != frm).ToList())
+                {
+                    shown = true;
+                    box.Close();
+                }
+            };
+            failed = CreateTempTrue("CREATE TABLE A (id int)\r\nGO\r\nCREATE TABLE A (id int)\r\nGO\r\n");
+        }
         Assert.Empty(new SqlDB().getDBTableList(source).Rows);
+        Assert.False(failed.status);
+        Assert.True(shown);
+    }
+
+    private int XpCmdShellInUse()
+    {
+        return (int)Query("SELECT value_in_use FROM sys.configurations WHERE name = 'xp_cmdshell'").Rows[0][0];
     }
 
     [Fact]
@@ -174,10 +200,10 @@ public class UpdateTests : IDisposable
     [Fact]
     public void ColumnsAreAddedWithDefaultAndAlteredWithTheirIndexMadeAgain()
     {
-        Update("CREATE TABLE T (id int NOT NULL, code varchar (30) NULL, flag int NULL DEFAULT (0), CONSTRAINT PK_T PRIMARY KEY (id))\r\nGO\r\nCREATE INDEX IX_T_code ON T (code)\r\nGO\r\n",
-            "CREATE TABLE T (id int NOT NULL, code varchar (10) NULL, CONSTRAINT PK_T PRIMARY KEY (id))", "CREATE INDEX IX_T_code ON T (code)");
+        Update("CREATE TABLE T (id int NOT NULL, code varchar (30) NULL, flag int NULL DEFAULT (0), note nvarchar (40) NULL, CONSTRAINT PK_T PRIMARY KEY (id))\r\nGO\r\nCREATE INDEX IX_T_code ON T (code)\r\nGO\r\n",
+            "CREATE TABLE T (id smallint NOT NULL, code varchar (10) NULL, CONSTRAINT PK_T PRIMARY KEY (id))", "CREATE INDEX IX_T_code ON T (code)");
 
-        Assert.Equal("id int 10 0 NO; code varchar 30 YES; flag int 10 0 YES ((0))", Columns("T"));
+        Assert.Equal("id int 10 0 NO; code varchar 30 YES; flag int 10 0 YES ((0)); note nvarchar 40 YES", Columns("T"));
         Assert.Equal("IX_T_code:code, PK_T:id", IndexColumns("T"));
     }
 
@@ -193,7 +219,7 @@ public class UpdateTests : IDisposable
     [Fact]
     public void ProceduresAreMadeAgainFromTempTrue()
     {
-        Update("CREATE PROCEDURE P AS SELECT 2\r\nGO\r\n", "CREATE PROCEDURE P AS SELECT 1");
+        Update("CREATE FUNCTION F () RETURNS int AS BEGIN RETURN 1 END\r\nGO\r\nCREATE PROCEDURE P AS SELECT 2\r\nGO\r\n", "CREATE PROCEDURE P AS SELECT 1");
 
         Assert.Equal("CREATE PROCEDURE P AS SELECT 2", Definition("P"));
     }
@@ -215,6 +241,7 @@ public class UpdateTests : IDisposable
 
         Assert.Empty(Query("select * From master.dbo.sysdatabases where name='temptrue'").Rows);
         Assert.Empty(Query("EXEC sp_who").Select("dbname = 'temptrue'"));
+        Assert.Equal(0, XpCmdShellInUse());
     }
 
     [Fact]
@@ -222,9 +249,9 @@ public class UpdateTests : IDisposable
     {
         string file = Path.Combine(Path.GetTempPath(), "batches.sql");
         File.WriteAllText(file, "CREATE TABLE A (id int)\r\n\r\nGO\r\nCREATE TABLE B (id int)");
-        new SqlDB().ExecuteSqlFile(file, target);
+        Assert.True(new SqlDB().ExecuteSqlFile(file, target));
         File.WriteAllText(file, "CREATE TABLE C (id int)\r\ngo\r\nCREATE TABLE D (id int)\r\nGO \r\n");
-        new SqlDB().ExecuteSqlFile(file, target);
+        Assert.False(new SqlDB().ExecuteSqlFile(file, target));
 
         Assert.Equal(new[] { 1, 1, 0, 0 }, new[] { "A", "B", "C", "D" }.Select(t => new SqlDB().getDBTableList(target, t)));
     }
@@ -252,7 +279,8 @@ public class UpdateTests : IDisposable
     [Fact]
     public void CreateUpdateSqlWritesEachForm()
     {
-        Exec(target, "CREATE TABLE T (code varchar (10) CONSTRAINT DF_T_code DEFAULT ('a'), n numeric (9, 2) NOT NULL, d datetime NULL)");
+        Exec(target, "CREATE TABLE T (code varchar (10) CONSTRAINT DF_T_code DEFAULT ('a'), n numeric (9, 2) NOT NULL, d datetime NULL, "
+            + "w nvarchar (20) NULL, c nchar (4) NULL, p decimal (7, 3) NULL, b varbinary (16) NULL)");
         DataRow[] t = SchemaColumns(target, "T");
         updateDataBase update = new updateDataBase(frm);
         update.TargetConnection = target;
@@ -261,7 +289,9 @@ public class UpdateTests : IDisposable
             Call(update, "createUpdateSql", t[0], "ADD"));
         Assert.Equal("Alter table T drop constraint DF_T_code|ALTER TABLE T alter column code varchar (10) COLLATE Chinese_PRC_CI_AS  NULL |ALTER TABLE T add DEFAULT('a') FOR code WITH VALUES",
             Call(update, "createUpdateSql", t[0], "alter column"));
-        Assert.Equal("ALTER TABLE T alter column n numeric (9,2) ", Call(update, "createUpdateSql", t[1], "alter column"));
+        Assert.Equal("ALTER TABLE T alter column n numeric (9,2)  NOT NULL ", Call(update, "createUpdateSql", t[1], "alter column"));
         Assert.Equal("ALTER TABLE T ADD d datetime NULL ", Call(update, "createUpdateSql", t[2], "ADD"));
+        Assert.Equal(new[] { "w nvarchar (20) COLLATE Chinese_PRC_CI_AS  NULL ", "c nchar (4) COLLATE Chinese_PRC_CI_AS NULL ", "p decimal (7,3)  NULL ", "b varbinary (16)  NULL " },
+            t.Skip(3).Select(r => ((string)Call(update, "createUpdateSql", r, "ADD")).Substring("ALTER TABLE T ADD ".Length)));
     }
 }

@@ -214,8 +214,8 @@ namespace DataBaseUpdate.AppCode
             srdr.Close();
             try
             {
-                // If the connection cannot be opened, the error comes out of ExecuteCommand, and
-                // this method returns false.
+                // If the connection cannot be opened or a batch fails, the error comes out of
+                // ExecuteCommand, and this method returns false.
                 ExecuteCommand(sqlList,dbConnection);
             }
             catch (Exception ex)
@@ -232,8 +232,8 @@ namespace DataBaseUpdate.AppCode
             SqlConnection sqlconn = new SqlConnection(dbConnection);
             sqlconn.Open();
             // All batches share one transaction, so one failing batch rolls back every earlier
-            // batch from the same file. The error and the failing batch are logged and not
-            // rethrown.
+            // batch from the same file. The error and the failing batch are logged and the error
+            // is rethrown.
             SqlTransaction sqlTrns = sqlconn.BeginTransaction();
             SqlCommand sqlcmd = new SqlCommand();
             sqlcmd.Connection = sqlconn;
@@ -253,6 +253,7 @@ namespace DataBaseUpdate.AppCode
             {
                 sqlTrns.Rollback();
                 writeLog.WriteLog(ex.ToString()+"----"+varSql);
+                throw;
             }
             finally
             {

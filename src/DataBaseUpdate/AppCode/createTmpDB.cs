@@ -13,7 +13,7 @@ namespace DataBaseUpdate.AppCode
     class createTmpDB
     {
         /// <summary>
-        /// Never assigned in this class, so it stays false whatever the outcome.
+        /// True once temptrue is made and the table scripts have run on it.
         /// </summary>
         public bool status = false;
 
@@ -49,7 +49,7 @@ namespace DataBaseUpdate.AppCode
         {
             // Needs the form constructor; with the parameterless one frm is null and this throws
             // before the try block.
-            frm.toolStripStatusLabel1.Text  = "正在新建临时同步数据库文件";
+            frm.Invoke((MethodInvoker)delegate { frm.toolStripStatusLabel1.Text  = "正在新建临时同步数据库文件"; });
 
             try
             {
@@ -98,6 +98,12 @@ namespace DataBaseUpdate.AppCode
                 sql = "exec master..xp_cmdshell 'Del C:\\temptrue.ldf' ";
                 msqldata.ExecuteDataBase(sql);
 
+                // xp_cmdshell is needed only for the two deletes, so it is disabled again.
+                sql = "EXEC sp_configure 'xp_cmdshell', 0 ";
+                msqldata.ExecuteDataBase(sql);
+                sql = "RECONFIGURE";
+                msqldata.ExecuteDataBase(sql);
+
                 writeLog.WriteLog("删除原来的临时数据库");
 
                 writeLog.WriteLog("创建临时数据库");
@@ -105,9 +111,15 @@ namespace DataBaseUpdate.AppCode
                 // createDB reuses the master connection opened above, so it must run after
                 // msqldata is set.
                 createDB();
-                createTables();
+                // createDB's result tells nothing, as ExecuteDataBase gives false for DDL; without
+                // temptrue the scripts fail too, so createTables' result covers both.
+                if (createTables() == false)
+                {
+                    throw new Exception("执行数据库脚本失败：" + scriptpath);
+                }
                
-                frm.toolStripStatusLabel1.Text = "数据库创建完成";
+                frm.Invoke((MethodInvoker)delegate { frm.toolStripStatusLabel1.Text = "数据库创建完成"; });
+                status = true;
 
               
             }catch(Exception e)
@@ -153,6 +165,11 @@ namespace DataBaseUpdate.AppCode
             sql = "exec master..xp_cmdshell 'Del C:\\temptrue.mdf'";
             msqldata.ExecuteDataBase(sql);
             sql = "exec master..xp_cmdshell 'Del C:\\temptrue.ldf' ";
+            msqldata.ExecuteDataBase(sql);
+
+            sql = "EXEC sp_configure 'xp_cmdshell', 0 ";
+            msqldata.ExecuteDataBase(sql);
+            sql = "RECONFIGURE";
             msqldata.ExecuteDataBase(sql);
 
             writeLog.WriteLog("删除临时数据库");

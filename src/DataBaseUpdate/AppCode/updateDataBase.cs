@@ -95,7 +95,7 @@ namespace DataBaseUpdate.AppCode
         /// </summary>
         public void updateViews()
         {
-            frm.toolStripStatusLabel1.Text  = "开始更新数据库视图";
+            frm.Invoke((MethodInvoker)delegate { frm.toolStripStatusLabel1.Text  = "开始更新数据库视图"; });
             DataTable mDt = getViewList(sourceConnection);
             SqlData ms = new SqlData(targetConnection);
             string updateSql;
@@ -117,16 +117,16 @@ namespace DataBaseUpdate.AppCode
                 }
             }
 
-            frm.toolStripStatusLabel1.Text = "完成视图更新";
+            frm.Invoke((MethodInvoker)delegate { frm.toolStripStatusLabel1.Text = "完成视图更新"; });
 
         }
         /// <summary>
         /// Same drop-then-recreate pattern as updateViews, driven by the "Procedures" schema
-        /// collection of the source, limited to schema dbo.
+        /// collection of the source, limited to schema dbo and to procedures.
         /// </summary>
         public void updateProcedure()
         {
-            frm.toolStripStatusLabel1.Text = "开始更新数据库存储过程";
+            frm.Invoke((MethodInvoker)delegate { frm.toolStripStatusLabel1.Text = "开始更新数据库存储过程"; });
             DataTable mDt = getPorcedureList(sourceConnection);
             SqlData ms = new SqlData(targetConnection);
             string updateSql;
@@ -148,7 +148,7 @@ namespace DataBaseUpdate.AppCode
                 }
             }
 
-            frm.toolStripStatusLabel1.Text = "存储过程更新完成";
+            frm.Invoke((MethodInvoker)delegate { frm.toolStripStatusLabel1.Text = "存储过程更新完成"; });
 
         }
         /// <summary>
@@ -158,11 +158,11 @@ namespace DataBaseUpdate.AppCode
         public void updateTables(ArrayList mTblist)
         {
             SqlDB ms = new SqlDB();
-            frm.toolStripStatusLabel1.Text = "开始更新数据表";
+            frm.Invoke((MethodInvoker)delegate { frm.toolStripStatusLabel1.Text = "开始更新数据表"; });
             for (int i = 0; i < mTblist.Count; i++)
             {
                 string tableName = mTblist[i].ToString();
-                frm.toolStripStatusLabel2.Text = tableName;
+                frm.Invoke((MethodInvoker)delegate { frm.toolStripStatusLabel2.Text = tableName; });
 
                 // A result of 0 means the table is absent from the target.
                 int isTable = ms.getDBTableList(targetConnection, tableName);
@@ -193,7 +193,7 @@ namespace DataBaseUpdate.AppCode
                     updateTablesFields(mtbNew, mtbOld);
                 }
             }
-            frm.toolStripStatusLabel1.Text = "表更新完成";
+            frm.Invoke((MethodInvoker)delegate { frm.toolStripStatusLabel1.Text = "表更新完成"; });
         }
         /// <summary>
         /// 如果字段是索引或者主键
@@ -341,7 +341,7 @@ namespace DataBaseUpdate.AppCode
                 //procedure_definition	nvarchar	4000
                 //created	datetime	8
                 //last_altered	datetime	8
-                DataTable table = sc.GetSchema("Procedures", new string[] { null, "dbo" });
+                DataTable table = sc.GetSchema("Procedures", new string[] { null, "dbo", null, "PROCEDURE" });
                 return table;
             }
             catch (Exception e)
@@ -446,13 +446,14 @@ namespace DataBaseUpdate.AppCode
             //创建字段
             string updateSql = "ALTER TABLE " + mrow["Table_name"].ToString() + " " + action + " " + mrow["column_name"].ToString() + " "
                 + mrow["data_type"].ToString();
-            // Only varchar, char, numeric and text get length, precision or collation added. Every
-            // other type, bit and datetime included, gets its bare name.
-            if (type == "varchar")
+            // Only varchar, char, numeric, varbinary and text (and their n and decimal forms) get
+            // length, precision or collation added. Every other type, bit and datetime included,
+            // gets its bare name.
+            if (type == "varchar" || type == "nvarchar")
             {
                 updateSql += " (" + mrow["character_maximum_length"].ToString() + ") COLLATE Chinese_PRC_CI_AS ";
             }
-            else if (type == "numeric")
+            else if (type == "numeric" || type == "decimal")
             {
                 updateSql += " (" + mrow["numeric_precision"].ToString() + "," + mrow["numeric_scale"].ToString() + ") ";
             }
@@ -465,16 +466,24 @@ namespace DataBaseUpdate.AppCode
             {
 
             }
-            else if (type == "char")
+            else if (type == "char" || type == "nchar")
             {
 
                 updateSql += " (" + mrow["character_maximum_length"].ToString() + ") COLLATE Chinese_PRC_CI_AS";
             }
-            // NULL is written only for nullable columns. Otherwise nothing is added, and SQL
-            // Server's own nullability default applies.
+            else if (type == "varbinary")
+            {
+                updateSql += " (" + mrow["character_maximum_length"].ToString() + ") ";
+            }
+            // NULL is written for nullable columns and NOT NULL for altered ones. A column that is
+            // added gets no NOT NULL, as a table with rows refuses that without a default.
             if (mrow["is_nullable"].ToString().ToUpper() == "YES")
             {
                 updateSql += " NULL ";
+            }
+            else if (action == "alter column")
+            {
+                updateSql += " NOT NULL ";
             }
             if (mrow["column_default"].ToString().Length > 0)
             {
@@ -705,7 +714,7 @@ namespace DataBaseUpdate.AppCode
 
         }
         //数据库的备份
-        public static void DbBackup(string dbName)
+        public static bool DbBackup(string dbName)
         {
             string host, user, pass;
             host = AppConfig.ConfigGetValue("host");
@@ -738,10 +747,12 @@ namespace DataBaseUpdate.AppCode
                 mBackup.Initialize = true;
 
                 mBackup.SQLBackup(oServer);
+                return true;
             }
             catch (System.Exception mException)
             {
                 writeLog.WriteLog(mException.ToString());
+                return false;
             }
             finally
             {
@@ -750,7 +761,7 @@ namespace DataBaseUpdate.AppCode
         }
 
         //数据库恢复
-        public static void DbRestore(string dbName)
+        public static bool DbRestore(string dbName)
         {
             string host, user, pass;
             host = AppConfig.ConfigGetValue("host");
@@ -779,10 +790,12 @@ namespace DataBaseUpdate.AppCode
                 mRestore.ReplaceDatabase = true;
 
                 mRestore.SQLRestore(oServer);
+                return true;
             }
             catch (System.Exception mException)
             {
                 writeLog.WriteLog(mException.ToString());
+                return false;
             }
             finally
             {
