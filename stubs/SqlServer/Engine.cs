@@ -450,8 +450,9 @@ namespace SqlServerStandIn
             switch (proc)
             {
                 case "sp_configure":
-                    if (!configurations.ContainsKey((string)args[0])) configurations[(string)args[0]] = new int[2];
-                    configurations[(string)args[0]][0] = Convert.ToInt32(args[1]);
+                    int[] value;
+                    if (!configurations.TryGetValue((string)args[0], out value)) configurations[(string)args[0]] = value = new int[2];
+                    value[0] = Convert.ToInt32(args[1]);
                     return null;
                 case "xp_cmdshell":
                     return null;
