@@ -158,8 +158,8 @@ namespace DataBaseUpdate
         #region 将所有库表加入到列表中
         private void loadTables(string dbConnection,ListBox mlistbox)
         {
-            SqlDB SqlDB = new SqlDB(this);
-            DataTable dt = SqlDB.getDBTableList(dbConnection);
+            SqlDB db = new SqlDB(this);
+            DataTable dt = db.getDBTableList(dbConnection);
             for (int i = 0; i < dt.Rows.Count;i++ )
             {
                 mlistbox.Items.Add(dt.Rows[i][0].ToString());

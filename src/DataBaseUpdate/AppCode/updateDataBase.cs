@@ -127,7 +127,7 @@ namespace DataBaseUpdate.AppCode
         public void updateProcedure()
         {
             frm.Invoke((MethodInvoker)delegate { frm.toolStripStatusLabel1.Text = "开始更新数据库存储过程"; });
-            DataTable mDt = getPorcedureList(sourceConnection);
+            DataTable mDt = getProcedureList(sourceConnection);
             SqlData ms = new SqlData(targetConnection);
             string updateSql;
             if (mDt != null && mDt.Rows.Count > 0)
@@ -291,8 +291,8 @@ namespace DataBaseUpdate.AppCode
 
             string dbName = "temptrue";   //系统的一个库不删除就行
             SQLDMO._Database d = oServer.Databases.Item(dbName ?? "", "owner");
-            SQLDMO._View tbl = d.Views.Item(viewName ?? "", "dbo"); //取得视图
-            string mStr = tbl.Script(SQLDMO_SCRIPT_TYPE.SQLDMOScrpt_Default);
+            SQLDMO._View view = d.Views.Item(viewName ?? "", "dbo"); //取得视图
+            string mStr = view.Script(SQLDMO_SCRIPT_TYPE.SQLDMOScrpt_Default);
             //解决中文乱码的问题
             mStr = common.UTF8ToGB2312(mStr);
             // Writing the script to tmpfile.txt here is what the callers depend on, not only the
@@ -310,8 +310,8 @@ namespace DataBaseUpdate.AppCode
         {
             string dbName = "temptrue";   //系统的一个库不删除就行
             SQLDMO._Database d = oServer.Databases.Item(dbName ?? "", "owner");
-            SQLDMO._StoredProcedure tbl = d.StoredProcedures.Item(proName ?? "", "dbo"); //取得存储过程
-            string mStr = tbl.Script(SQLDMO_SCRIPT_TYPE.SQLDMOScrpt_Default);
+            SQLDMO._StoredProcedure procedure = d.StoredProcedures.Item(proName ?? "", "dbo"); //取得存储过程
+            string mStr = procedure.Script(SQLDMO_SCRIPT_TYPE.SQLDMOScrpt_Default);
             //解决中文乱码的问题
             mStr = common.UTF8ToGB2312(mStr);
             writeLog.WriteTmpFile(mStr);
@@ -328,7 +328,7 @@ namespace DataBaseUpdate.AppCode
             DataTable dt = client.GetDataTable("select  * from sysobjects where type='v'");
             return dt;
         }
-        private DataTable getPorcedureList(string dbConnection)
+        private DataTable getProcedureList(string dbConnection)
         {
             SqlConnection sc = new SqlConnection(dbConnection);
             try
@@ -435,7 +435,7 @@ namespace DataBaseUpdate.AppCode
 
         }
         /// <summary>
-        /// Returns one or more statements joined by '|', which excuteUpdate splits and runs in
+        /// Returns one or more statements joined by '|', which executeUpdate splits and runs in
         /// order. For "alter column" the order is: drop the old default, alter the column, add the
         /// new default. SQL Server refuses to alter a column that a default constraint still binds.
         /// For ADD there is no drop, because the column does not exist yet.
@@ -581,7 +581,7 @@ namespace DataBaseUpdate.AppCode
                         dropTableIndexPK(row["table_name"].ToString(), name);
                         string updateSql = createUpdateSql(row, "alter column");
                         writeLog.WriteLog(updateSql);
-                        excuteUpdate(updateSql);
+                        executeUpdate(updateSql);
                         createTableIndexPK(row["table_name"].ToString(), name);
                        
                     }
@@ -593,7 +593,7 @@ namespace DataBaseUpdate.AppCode
                     //新建字段
                     string updateSql = createUpdateSql(row, "ADD");
                     writeLog.WriteLog(updateSql);
-                    excuteUpdate(updateSql);
+                    executeUpdate(updateSql);
                     createTableIndexPK(row["table_name"].ToString(), name);
                    
 
@@ -605,7 +605,7 @@ namespace DataBaseUpdate.AppCode
         /// 执行更新操作
         /// </summary>
         /// <param name="updateSql"></param>
-        private void excuteUpdate(string updateSql)
+        private void executeUpdate(string updateSql)
         {
             SqlData msClient = new SqlData(targetConnection);
             //修复时先执行修改字段的默认值
@@ -664,9 +664,9 @@ namespace DataBaseUpdate.AppCode
             SQLDMO._Database d = oServer.Databases.Item(dbName ?? "", "owner");
             SQLDMO._Table tbl = d.Tables.Item(tableName ?? "", "dbo"); //取得表
             //主键
-            SQLDMO._Key idx = tbl.PrimaryKey;
+            SQLDMO._Key key = tbl.PrimaryKey;
             //索引脚本
-            string idxSql = idx.Script(SQLDMO_SCRIPT_TYPE.SQLDMOScrpt_Default);
+            string idxSql = key.Script(SQLDMO_SCRIPT_TYPE.SQLDMOScrpt_Default);
             idxSql = common.UTF8ToGB2312(idxSql);
             writeLog.WriteTmpFile(idxSql);
             return idxSql;
