@@ -15,7 +15,7 @@ public class AppConfig
     {
         XmlDocument doc = new XmlDocument();
         doc.XmlResolver = null;
-        string exeConfigPath = AppDomain.CurrentDomain.BaseDirectory.ToString() + "DataBaseUpdate.exe.config";
+        string exeConfigPath = AppDomain.CurrentDomain.BaseDirectory + "DataBaseUpdate.exe.config";
         doc.Load(exeConfigPath);
         // Every <add> element in the file is scanned, not only those under appSettings, and only
         // the first match is changed.
@@ -44,7 +44,7 @@ public class AppConfig
 
     public static string ConfigGetValue(string appKey)
     {
-        string stringPath = AppDomain.CurrentDomain.BaseDirectory.ToString() + "DataBaseUpdate.exe.config";
+        string stringPath = AppDomain.CurrentDomain.BaseDirectory + "DataBaseUpdate.exe.config";
         XmlDocument xDoc = new XmlDocument();
         xDoc.XmlResolver = null;
         try
@@ -73,7 +73,7 @@ public class AppConfig
     public static string ConfigGetValue(string appKey, string filename)
     {
         // The file name is appended to the base directory as given, with no separator added.
-        string stringPath = AppDomain.CurrentDomain.BaseDirectory.ToString() + filename;
+        string stringPath = AppDomain.CurrentDomain.BaseDirectory + filename;
         XmlDocument xDoc = new XmlDocument();
         xDoc.XmlResolver = null;
         try

@@ -68,7 +68,7 @@ class writeLog
                     // Written as gb2312 rather than the default UTF-8, so readers of this file
                     // must decode it as gb2312.
                     using (StreamWriter sw = new StreamWriter(Application.StartupPath + "\\log\\" + logFile,
-                        true, System.Text.Encoding.GetEncoding(("gb2312"))))
+                        true, System.Text.Encoding.GetEncoding("gb2312")))
                     {
                         sw.WriteLine(sMsg);
                         sw.Close();
@@ -78,7 +78,7 @@ class writeLog
                 {
                     fi.Delete();
                     using (StreamWriter sw = new StreamWriter(Application.StartupPath + "\\log\\" + logFile,
-                        true, System.Text.Encoding.GetEncoding(("gb2312"))))
+                        true, System.Text.Encoding.GetEncoding("gb2312")))
                     {
                         sw.WriteLine(sMsg);
                         sw.Close();

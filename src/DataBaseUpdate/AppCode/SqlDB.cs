@@ -97,7 +97,7 @@ namespace DataBaseUpdate.AppCode
                 DataSet ds = new DataSet();
 
                 SqlDataAdapter sda = new SqlDataAdapter(strsql, conn);
-                sda.SelectCommand.Parameters.AddWithValue("@tableName", (object)tableName ?? "");
+                sda.SelectCommand.Parameters.AddWithValue("@tableName", tableName ?? "");
                 sda.Fill(ds, "table");
 
                 if (ds != null && ds.Tables[0] != null&&ds.Tables[0].Rows.Count>0)
@@ -141,7 +141,7 @@ namespace DataBaseUpdate.AppCode
                 DataSet ds = new DataSet();
 
                 SqlDataAdapter sda = new SqlDataAdapter(sql, conn);
-                sda.SelectCommand.Parameters.AddWithValue("@tableName", (object)tableName ?? "");
+                sda.SelectCommand.Parameters.AddWithValue("@tableName", tableName ?? "");
                 sda.Fill(ds,"table");
 
                 if (ds != null && ds.Tables[0] != null)

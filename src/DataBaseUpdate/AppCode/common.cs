@@ -51,7 +51,7 @@ namespace DataBaseUpdate.AppCode
         {
             try
             {
-                Encoding utf8 = Encoding.GetEncoding(65001);
+                Encoding utf8 = Encoding.UTF8;
                 Encoding gb2312 = Encoding.GetEncoding("gb2312");
 
                 // Characters with no gb2312 form are replaced during Convert, so the round trip
@@ -72,7 +72,7 @@ namespace DataBaseUpdate.AppCode
         {
             try
             {
-                Encoding utf8 = Encoding.GetEncoding(65001);
+                Encoding utf8 = Encoding.UTF8;
                 Encoding gb2312 = Encoding.GetEncoding("gb2312");
 
                 byte[] temp = gb2312.GetBytes(str);

@@ -68,7 +68,7 @@ namespace DataBaseUpdate.AppCode
             // This SQL-DMO connection only serves to script objects from the "temptrue" database.
             // All DDL against the customer database goes through targetConnection.
             oServer = new SQLServerClass();
-            oServer.Connect(host ?? "", user ?? "", pass ?? ""); //登录服务器
+            oServer.Connect(host, user, pass); //登录服务器
             updateTables(mTb);             //更新数据表
             updateViews();                 //更新视图
             updateProcedure();             //更新存储过程
@@ -273,8 +273,8 @@ namespace DataBaseUpdate.AppCode
         {
 
             string dbName = "temptrue";   //系统的一个库不删除就行
-            SQLDMO._Database d = oServer.Databases.Item(dbName ?? "", "owner");
-            SQLDMO._Table tbl = d.Tables.Item(tableName ?? "", "dbo"); //建立新表
+            SQLDMO._Database d = oServer.Databases.Item(dbName, "owner");
+            SQLDMO._Table tbl = d.Tables.Item(tableName, "dbo"); //建立新表
             string mStr = tbl.Script(SQLDMO_SCRIPT_TYPE.SQLDMOScrpt_Default);
             //解决中文乱码的问题
             mStr = common.UTF8ToGB2312(mStr);
@@ -290,8 +290,8 @@ namespace DataBaseUpdate.AppCode
         {
 
             string dbName = "temptrue";   //系统的一个库不删除就行
-            SQLDMO._Database d = oServer.Databases.Item(dbName ?? "", "owner");
-            SQLDMO._View view = d.Views.Item(viewName ?? "", "dbo"); //取得视图
+            SQLDMO._Database d = oServer.Databases.Item(dbName, "owner");
+            SQLDMO._View view = d.Views.Item(viewName, "dbo"); //取得视图
             string mStr = view.Script(SQLDMO_SCRIPT_TYPE.SQLDMOScrpt_Default);
             //解决中文乱码的问题
             mStr = common.UTF8ToGB2312(mStr);
@@ -309,8 +309,8 @@ namespace DataBaseUpdate.AppCode
         private string getCreateProcedureScript(string proName)
         {
             string dbName = "temptrue";   //系统的一个库不删除就行
-            SQLDMO._Database d = oServer.Databases.Item(dbName ?? "", "owner");
-            SQLDMO._StoredProcedure procedure = d.StoredProcedures.Item(proName ?? "", "dbo"); //取得存储过程
+            SQLDMO._Database d = oServer.Databases.Item(dbName, "owner");
+            SQLDMO._StoredProcedure procedure = d.StoredProcedures.Item(proName, "dbo"); //取得存储过程
             string mStr = procedure.Script(SQLDMO_SCRIPT_TYPE.SQLDMOScrpt_Default);
             //解决中文乱码的问题
             mStr = common.UTF8ToGB2312(mStr);
@@ -540,7 +540,7 @@ namespace DataBaseUpdate.AppCode
         {
             string delStr = "";
             string sql;
-            sql = "select b.name from syscolumns a,sysobjects b where a.id=object_id('" + (tableName ?? "").Replace("'", "''") + "')  and b.id=a.cdefault and a.name='" + (colName ?? "").Replace("'", "''") + "'";
+            sql = "select b.name from syscolumns a,sysobjects b where a.id=object_id('" + tableName.Replace("'", "''") + "')  and b.id=a.cdefault and a.name='" + colName.Replace("'", "''") + "'";
             SqlData client = new SqlData(targetConnection);
             DataTable mt = client.GetDataTable(sql);
             if (mt != null && mt.Rows.Count > 0)
@@ -645,10 +645,10 @@ namespace DataBaseUpdate.AppCode
         {
 
 
-            SQLDMO._Database d = oServer.Databases.Item(dbName ?? "", "owner");
-            SQLDMO._Table tbl = d.Tables.Item(tableName ?? "", "dbo"); //取得表
+            SQLDMO._Database d = oServer.Databases.Item(dbName, "owner");
+            SQLDMO._Table tbl = d.Tables.Item(tableName, "dbo"); //取得表
             //索引
-            SQLDMO._Index idx = tbl.Indexes.Item(indexName ?? "");
+            SQLDMO._Index idx = tbl.Indexes.Item(indexName);
             //索引脚本
             string idxSql = idx.Script(SQLDMO_SCRIPT_TYPE.SQLDMOScrpt_Default);
             idxSql = common.UTF8ToGB2312(idxSql);
@@ -661,8 +661,8 @@ namespace DataBaseUpdate.AppCode
         /// </summary>
         private string getCreatePKScript(string tableName, string PKName, string dbName)
         {
-            SQLDMO._Database d = oServer.Databases.Item(dbName ?? "", "owner");
-            SQLDMO._Table tbl = d.Tables.Item(tableName ?? "", "dbo"); //取得表
+            SQLDMO._Database d = oServer.Databases.Item(dbName, "owner");
+            SQLDMO._Table tbl = d.Tables.Item(tableName, "dbo"); //取得表
             //主键
             SQLDMO._Key key = tbl.PrimaryKey;
             //索引脚本
