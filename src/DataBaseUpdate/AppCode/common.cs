@@ -58,8 +58,7 @@ namespace DataBaseUpdate.AppCode
                 // can lose text; any exception yields null instead.
                 byte[] temp = utf8.GetBytes(str);
                 byte[] temp1 = Encoding.Convert(utf8, gb2312, temp);
-                string result = gb2312.GetString(temp1);
-                return result;
+                return gb2312.GetString(temp1);
             }
             catch (Exception ex)
             {
@@ -77,8 +76,7 @@ namespace DataBaseUpdate.AppCode
 
                 byte[] temp = gb2312.GetBytes(str);
                 byte[] temp1 = Encoding.Convert(gb2312, utf8, temp);
-                string result = utf8.GetString(temp1);
-                return result;
+                return utf8.GetString(temp1);
             }
             catch (Exception ex)
             {

@@ -183,9 +183,7 @@ namespace DataBaseUpdate.AppCode
                            "MAXSIZE = 100MB, FILEGROWTH = 10%) LOG ON (NAME = temptrue_Log, FILENAME = 'C:\\temptrue.ldf', " +
                            "SIZE = 10MB, MAXSIZE = 100MB, FILEGROWTH = 10%)";
 
-            bool bl = msqldata.ExecuteDataBase(sqlcomm);
-           
-            return bl;
+            return msqldata.ExecuteDataBase(sqlcomm);
         }
 
         private bool createTables()

@@ -325,8 +325,7 @@ namespace DataBaseUpdate.AppCode
         private DataTable getViewList(string dbConnection)
         {
             SqlData client = new SqlData(dbConnection);
-            DataTable dt = client.GetDataTable("select  * from sysobjects where type='v'");
-            return dt;
+            return client.GetDataTable("select  * from sysobjects where type='v'");
         }
         private DataTable getProcedureList(string dbConnection)
         {
@@ -341,8 +340,7 @@ namespace DataBaseUpdate.AppCode
                 //procedure_definition	nvarchar	4000
                 //created	datetime	8
                 //last_altered	datetime	8
-                DataTable table = sc.GetSchema("Procedures", new string[] { null, "dbo", null, "PROCEDURE" });
-                return table;
+                return sc.GetSchema("Procedures", new string[] { null, "dbo", null, "PROCEDURE" });
             }
             catch (Exception e)
             {
@@ -368,8 +366,7 @@ namespace DataBaseUpdate.AppCode
             try
             {
                 sc.Open();
-                DataTable table = sc.GetSchema("Columns", new string[] { null, "dbo", tableName });
-                return table;
+                return sc.GetSchema("Columns", new string[] { null, "dbo", tableName });
             }
             catch (Exception e)
             {
@@ -526,9 +523,7 @@ namespace DataBaseUpdate.AppCode
         /// <returns></returns>
         private string createAddConstraint(string tableName, string colName, string def)
         {
-            string sql;
-            sql = "ALTER TABLE " + tableName + " add DEFAULT" + def + " FOR " + colName + " WITH VALUES";
-            return sql;
+            return "ALTER TABLE " + tableName + " add DEFAULT" + def + " FOR " + colName + " WITH VALUES";
         }
         /// <summary>
         /// 修改字段时先删除默认值
@@ -696,8 +691,7 @@ namespace DataBaseUpdate.AppCode
                 //COLUMN_NAME
                 DataTable table = sc.GetSchema("IndexColumns", new string[] { null, "dbo", tableName });
 
-                DataRow[] dr = table.Select("column_name='" + fieldName + "'");
-                return dr;
+                return table.Select("column_name='" + fieldName + "'");
 
             }
             catch (Exception e)
