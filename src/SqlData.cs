@@ -108,7 +108,6 @@ public class SqlData
             
             Console.WriteLine(ex.ToString()+"Excute Error");
             writeLog.WriteLog(ex.ToString()+"  excute error"+sql);
-            ex.ToString();
         }
         finally
         {
@@ -140,7 +139,6 @@ public class SqlData
         {
             writeLog.WriteLog(ex.ToString());
             Console.WriteLine(ex.ToString());
-            ex.ToString();
         }
         finally
         {
@@ -193,7 +191,6 @@ public class SqlData
         {
             Console.WriteLine(ex.ToString());
             writeLog.WriteLog(ex.ToString());
-            ex.ToString();
         }
         return result;
     }

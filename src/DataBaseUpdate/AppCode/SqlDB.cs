@@ -97,7 +97,7 @@ namespace DataBaseUpdate.AppCode
                 DataSet ds = new DataSet();
 
                 SqlDataAdapter sda = new SqlDataAdapter(strsql, conn);
-                sda.SelectCommand.Parameters.AddWithValue("@tableName", tableName ?? "");
+                sda.SelectCommand.Parameters.AddWithValue("@tableName", (object)tableName ?? "");
                 sda.Fill(ds, "table");
 
                 if (ds != null && ds.Tables[0] != null&&ds.Tables[0].Rows.Count>0)
@@ -177,15 +177,8 @@ namespace DataBaseUpdate.AppCode
             ArrayList sqlList = new ArrayList();
             string varLine = "";
             string varSqlText = "";
-            int i = 1;
             while (srdr.Peek() > -1)
             {
-                i = i++;
-                if (i > 100)
-                {
-                    i = 1;
-                   
-                }
                 varSqlText = srdr.ReadLine();    
                 // Blank lines are dropped and never reach a batch.
                 if (varSqlText == "")
