@@ -16,7 +16,7 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// The update's jobs, run through the program's own classes in the order of mainFrm.createTempDBRun,
+/// The update's steps, run through the program's own classes in the order of mainFrm.createTempDBRun,
 /// against the SQL Server stand-in, each test on a live database of its own (never the product's).
 /// </summary>
 public class UpdateTests : IDisposable
